@@ -55,6 +55,14 @@ namespace HueBridge
             }
         }
 
+        /// <summary>
+        /// Each light by its number, with its state.
+        /// </summary>
+        public JObject Lights
+        {
+            get { return m_lights; }
+        }
+
         public void Start()
         {
             m_listener.Prefixes.Add("http://127.0.0.1:" + m_port + "/");
