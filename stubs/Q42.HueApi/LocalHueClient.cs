@@ -103,7 +103,7 @@ namespace Q42.HueApi
             using (var response = await m_http.SendAsync(request).ConfigureAwait(false))
             {
                 JToken answer = JToken.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-                var error = answer is JArray ? answer[0]["error"] : null;
+                var error = answer is JArray ? answer.First?["error"] : null;
                 if (error != null && !errorsAllowed)
                     throw new InvalidOperationException((string)error["description"]);
                 return answer;
