@@ -72,12 +72,6 @@ namespace HueBridge
             new Thread(ServeSsdp) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            m_listener.Close();
-            m_ssdp.Close();
-        }
-
         /// <summary>
         /// Pairing is allowed for 30 seconds after a press.
         /// </summary>
@@ -92,43 +86,29 @@ namespace HueBridge
             string answer = "HTTP/1.1 200 OK\r\nLOCATION: http://127.0.0.1:" + m_port + "/description.xml\r\n" +
                 "SERVER: Linux/3.14.0 UPnP/1.0 IpBridge/1.41.0\r\nhue-bridgeid: 001788FFFE000001\r\nST: upnp:rootdevice\r\n\r\n";
             byte[] bytes = Encoding.ASCII.GetBytes(answer);
-            try
+            while (true)
             {
-                while (true)
+                IPEndPoint sender = null;
+                if (Encoding.ASCII.GetString(m_ssdp.Receive(ref sender)).StartsWith("M-SEARCH"))
                 {
-                    IPEndPoint sender = null;
-                    if (Encoding.ASCII.GetString(m_ssdp.Receive(ref sender)).StartsWith("M-SEARCH"))
-                    {
-                        Console.WriteLine("SSDP M-SEARCH from " + sender);
-                        m_ssdp.Send(bytes, bytes.Length, sender);
-                    }
+                    Console.WriteLine("SSDP M-SEARCH from " + sender);
+                    m_ssdp.Send(bytes, bytes.Length, sender);
                 }
-            }
-            catch (Exception)
-            {
-                // Closed by Stop.
             }
         }
 
         void ServeHttp()
         {
-            try
+            while (true)
             {
-                while (true)
-                {
-                    HttpListenerContext context = m_listener.GetContext();
-                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                    string path = context.Request.Url.AbsolutePath.TrimEnd('/');
-                    Console.WriteLine(context.Request.HttpMethod + " " + path + " " + body);
-                    byte[] answer = Encoding.UTF8.GetBytes(Answer(context.Request.HttpMethod, path, body).ToString(Formatting.None));
-                    context.Response.ContentType = "application/json";
-                    context.Response.OutputStream.Write(answer, 0, answer.Length);
-                    context.Response.Close();
-                }
-            }
-            catch (Exception)
-            {
-                // Closed by Stop.
+                HttpListenerContext context = m_listener.GetContext();
+                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                string path = context.Request.Url.AbsolutePath.TrimEnd('/');
+                Console.WriteLine(context.Request.HttpMethod + " " + path + " " + body);
+                byte[] answer = Encoding.UTF8.GetBytes(Answer(context.Request.HttpMethod, path, body).ToString(Formatting.None));
+                context.Response.ContentType = "application/json";
+                context.Response.OutputStream.Write(answer, 0, answer.Length);
+                context.Response.Close();
             }
         }
 
