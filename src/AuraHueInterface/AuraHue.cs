@@ -113,7 +113,7 @@ namespace AuraHueInterface
         }
 
         /// <summary>
-        /// WRONGIP falls to the default and reports 0, the same code as no error.
+        /// WRONGIP, a connect to an IP that the last scan did not find, reports 5.
         /// </summary>
         public int GetDisconnectReason()
         {
@@ -129,6 +129,8 @@ namespace AuraHueInterface
                     return (int)3;
                 case AuraHueService.HueController.DisconnectReason.UNKNOWN:
                     return (int)4;
+                case AuraHueService.HueController.DisconnectReason.HUE_REASON_WRONGIP:
+                    return (int)5;
                 default:
                     return (int)0;
             }

@@ -194,9 +194,7 @@ namespace AuraHueService
                 {
                     foreach (var bridge in bridges)
                     {
-                        // A bridge reported twice makes Add throw; the catch then drops it and
-                        // every bridge after it.
-                        m_bridgeAvail.Add(bridge.IpAddress, m_bridgeDb.ContainsKey(bridge.IpAddress) ? m_bridgeDb[bridge.IpAddress] : "");
+                        m_bridgeAvail[bridge.IpAddress] = m_bridgeDb.ContainsKey(bridge.IpAddress) ? m_bridgeDb[bridge.IpAddress] : "";
                     }
                }
             }
@@ -234,9 +232,9 @@ namespace AuraHueService
                 }
                 catch (Exception e)
                 {
+                    bridgeIPs = Task.FromResult(Enumerable.Empty<LocatedBridge>());
                 }
             }
-            // If the HTTP scan also faulted, reading Result here throws to the caller.
             GetAvalibleBridge(bridgeIPs.Result);
             return bridgeIPs.Result;
         }
@@ -277,14 +275,13 @@ namespace AuraHueService
         }
 
         /// <summary>
-        /// Connects with the stored key, never pairing; returns false if the key is empty.
+        /// Connects with the stored key, never pairing; returns false if no key is stored.
         /// </summary>
         public async Task<bool> ConnectDirect(string ip)
         {
             m_status = HueStatus.HUE_STATUS_HASKEY;
             GetApiKey(ip);
-            // Throws KeyNotFoundException for an IP with no stored key, even if the scan saw it.
-            string strKey = m_bridgeDb[ip];
+            string strKey = m_bridgeDb.ContainsKey(ip) ? m_bridgeDb[ip] : string.Empty;
 
             if (strKey == string.Empty)
             {

@@ -85,6 +85,7 @@ namespace AuraHueTests
             Assert.Equal(1, Scan(hue, silent, ip));
             Assert.Equal(new[] { ip }, hue.GetAvalibleBridges());
             Assert.Equal(0, Scan(hue, silent, silent));
+            Assert.Empty(new AuraHueService.HueController().ScanAvailableBridge());
         }
 
         [Fact]
@@ -113,6 +114,7 @@ namespace AuraHueTests
             Start(out ip);
             var watch = Stopwatch.StartNew();
             Assert.False(hue.HueConnect(ip));
+            Assert.Equal(5, hue.GetDisconnectReason());
             Assert.False(hue.HueConnectDirect(ip));
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(2));
 
