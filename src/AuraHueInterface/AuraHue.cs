@@ -40,19 +40,19 @@ namespace AuraHueInterface
             switch (m_hue.Status)
             {
                 case AuraHueService.HueController.HueStatus.DISCONNECTED:
-                    return (int)0;
+                    return 0;
                 case AuraHueService.HueController.HueStatus.SCANNING:
-                    return (int)1;
+                    return 1;
                 case AuraHueService.HueController.HueStatus.CONNECTING:
-                    return (int)2;
+                    return 2;
                 case AuraHueService.HueController.HueStatus.WAIT_AUTH:
-                    return (int)3;
+                    return 3;
                 case AuraHueService.HueController.HueStatus.CONNECTED:
-                    return (int)4;
+                    return 4;
                 case AuraHueService.HueController.HueStatus.HUE_STATUS_UNKNOW:
-                    return (int)5;
+                    return 5;
                 default:
-                    return (int)5;
+                    return 5;
             }
         }
 
@@ -120,19 +120,19 @@ namespace AuraHueInterface
             switch (m_hue.DisconnReason)
             {
                 case AuraHueService.HueController.DisconnectReason.NO_ERROR:
-                    return (int)0;
+                    return 0;
                 case AuraHueService.HueController.DisconnectReason.NO_BRIDGE:
-                    return (int)1;
+                    return 1;
                 case AuraHueService.HueController.DisconnectReason.AUTH_FAILED:
-                    return (int)2;
+                    return 2;
                 case AuraHueService.HueController.DisconnectReason.USER_REQUESTED:
-                    return (int)3;
+                    return 3;
                 case AuraHueService.HueController.DisconnectReason.UNKNOWN:
-                    return (int)4;
+                    return 4;
                 case AuraHueService.HueController.DisconnectReason.HUE_REASON_WRONGIP:
-                    return (int)5;
+                    return 5;
                 default:
-                    return (int)0;
+                    return 0;
             }
         }
 
@@ -183,10 +183,7 @@ namespace AuraHueInterface
             // being swapped.
             lock(m_hue)
             {
-                lock (m_hue)
-                {
-                    success = m_hue.ApplyEffect((AuraHueService.HueController.EffectType)mode);
-                }
+                success = m_hue.ApplyEffect((AuraHueService.HueController.EffectType)mode);
                 if ((m_hue.Mode == AuraHueService.HueController.EffectType.BREATHING)||(m_hue.Mode == AuraHueService.HueController.EffectType.COLOR_CYCLE))
                 {
                     m_timer_100ms.Enabled = true;
