@@ -43,7 +43,7 @@ namespace AuraHueService
 
             // Only one command is sent per half-cycle: sending clears m_sleeping, and it is set
             // again only in steps 19-27 or 47-56.
-            if (m_sleeping == true)
+            if (m_sleeping)
             {
                 if (m_counter >= 0 && m_counter < 15)
                 {

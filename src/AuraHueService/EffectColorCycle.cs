@@ -49,7 +49,7 @@ namespace AuraHueService
             // step 76 gives (80%80)*360/80 = 0; value is fixed at 178 of 255.
             RGB rgb = RgbFromHsv(new HSV { hue = ((m_counter+4)%80) * 360 / 80, sat = 1, val = 178f/255f });
             var command = new LightCommand();
-            command.SetColor(new Q42.HueApi.ColorConverters.RGBColor(rgb.r, rgb.g, rgb.b), "LCT001");
+            command.SetColor(new RGBColor(rgb.r, rgb.g, rgb.b), "LCT001");
             m_client.SendCommandAsync(command);
         }
 

@@ -90,8 +90,7 @@ namespace AuraHueService
         public List<string> BridgesStore
         {
             get {
-                List<string> s = m_bridgeDb.Keys.ToList();
-                return s;
+                return m_bridgeDb.Keys.ToList();
             }
         }
 
@@ -101,8 +100,7 @@ namespace AuraHueService
             {
                 if (m_bridgeAvail != null)
                 {
-                    List<string> s = m_bridgeAvail.Keys.ToList();
-                    return s;
+                    return m_bridgeAvail.Keys.ToList();
                 }
                 return null;
             }
@@ -172,18 +170,14 @@ namespace AuraHueService
 
         async Task<IEnumerable<LocatedBridge>> ScanHttpBridgeAsync()
         {
-            IEnumerable<LocatedBridge> bridgeIPs = null;
             var locator = new HttpBridgeLocator();
-            bridgeIPs = await locator.LocateBridgesAsync(TimeSpan.FromSeconds(5));
-            return bridgeIPs;
+            return await locator.LocateBridgesAsync(TimeSpan.FromSeconds(5));
         }
 
         async Task<IEnumerable<LocatedBridge>> ScanSSDPBridgeAsync()
         {
-            IEnumerable<LocatedBridge> bridgeIPs = null;
             var locator = new SSDPBridgeLocator();
-            bridgeIPs = await locator.LocateBridgesAsync(TimeSpan.FromSeconds(5));
-            return bridgeIPs;
+            return await locator.LocateBridgesAsync(TimeSpan.FromSeconds(5));
         }
 
         private void GetAvalibleBridge(IEnumerable<LocatedBridge> bridges)
@@ -317,7 +311,7 @@ namespace AuraHueService
                 m_disconReason = DisconnectReason.AUTH_FAILED;
             }
 
-            return (m_status == HueStatus.CONNECTED ? true : false);
+            return m_status == HueStatus.CONNECTED;
         }
 
         /// <summary>
@@ -372,7 +366,7 @@ namespace AuraHueService
                     m_disconReason = DisconnectReason.AUTH_FAILED;
                     return false;
                 }
-            };
+            }
 
             // The client starts without a key and gets one here, either stored or newly paired.
             m_hueClient.Initialize(strKey);
@@ -402,7 +396,7 @@ namespace AuraHueService
                 m_disconReason = DisconnectReason.AUTH_FAILED;
             }
 
-            return (m_status == HueStatus.CONNECTED ? true : false);
+            return m_status == HueStatus.CONNECTED;
         }
 
         async Task EnumerateLight()
@@ -419,7 +413,6 @@ namespace AuraHueService
                     m_lights.Add(item);
                 }
             }
-            return;
         }
 
         public bool Disconnect()
@@ -619,7 +612,7 @@ namespace AuraHueService
         /// </summary>
         public void tick_100ms()
         {
-            if(m_dummyTicked==false)
+            if(!m_dummyTicked)
             {
                 m_dummyTicked = true;
                 return;
