@@ -146,10 +146,7 @@ namespace AuraHueService
                 m_bridgeDb.Add(ips[i], keys[i]);
         }
 
-        /// <summary>
-        /// The parameter shadows the REG_ROOT constant; callers in this class pass the constant.
-        /// </summary>
-        public void SaveToRegistry(string REG_ROOT)
+        public void SaveToRegistry(string regRoot)
         {
             string[] ipSave = new string[m_bridgeDb.Count];
             string[] keySave = new string[m_bridgeDb.Count];
@@ -157,15 +154,15 @@ namespace AuraHueService
             int sv=0;
             // Dictionary order is used for both arrays, so each IP stays at the same index as its
             // key.
-            foreach (var key in m_bridgeDb)
+            foreach (var entry in m_bridgeDb)
             {
-                ipSave[sv] = key.Key;
-                keySave[sv] = key.Value;
+                ipSave[sv] = entry.Key;
+                keySave[sv] = entry.Value;
                 sv++;
             }
 
-            Registry.SetValue(REG_ROOT, "IpList", ipSave);
-            Registry.SetValue(REG_ROOT, "KeyList", keySave);
+            Registry.SetValue(regRoot, "IpList", ipSave);
+            Registry.SetValue(regRoot, "KeyList", keySave);
         }
 
         async Task<IEnumerable<LocatedBridge>> ScanHttpBridgeAsync()
@@ -180,7 +177,7 @@ namespace AuraHueService
             return await locator.LocateBridgesAsync(TimeSpan.FromSeconds(5));
         }
 
-        private void GetAvalibleBridge(IEnumerable<LocatedBridge> bridges)
+        private void AddAvalibleBridges(IEnumerable<LocatedBridge> bridges)
         {
             try
             {
@@ -229,7 +226,7 @@ namespace AuraHueService
                     bridgeIPs = Task.FromResult(Enumerable.Empty<LocatedBridge>());
                 }
             }
-            GetAvalibleBridge(bridgeIPs.Result);
+            AddAvalibleBridges(bridgeIPs.Result);
             return bridgeIPs.Result;
         }
 
@@ -237,7 +234,7 @@ namespace AuraHueService
         /// Sets status only: HASKEY if the last scan found this IP with a stored key, NEEDAUTH if
         /// it found it without one, DISCONNECTED with WRONGIP if the scan did not find it.
         /// </summary>
-        void GetApiKey(string selectIp)
+        void CheckApiKey(string selectIp)
         {
             try
             {
@@ -257,7 +254,7 @@ namespace AuraHueService
         {
             try
             {
-                GetApiKey(selectIp);
+                CheckApiKey(selectIp);
             }
             catch (Exception e)
             {
@@ -274,7 +271,7 @@ namespace AuraHueService
         public async Task<bool> ConnectDirect(string ip)
         {
             m_status = HueStatus.HUE_STATUS_HASKEY;
-            GetApiKey(ip);
+            CheckApiKey(ip);
             string strKey = m_bridgeDb.ContainsKey(ip) ? m_bridgeDb[ip] : string.Empty;
 
             if (strKey == string.Empty)
@@ -319,7 +316,7 @@ namespace AuraHueService
         /// </summary>
         public async Task<bool> ConnectAsync(string ip)
         {
-            GetApiKey(ip);
+            CheckApiKey(ip);
 
             // An IP missing from the last scan fails here with reason WRONGIP.
             if(m_status == HueStatus.DISCONNECTED)
@@ -481,7 +478,7 @@ namespace AuraHueService
                     command.Alert = Q42.HueApi.Alert.None;
                     break;
             }
-            return DoSendCommandAsync(command);
+            return SendCommand(command);
         }
 
         /// <summary>
@@ -502,7 +499,7 @@ namespace AuraHueService
                     command.Effect = Q42.HueApi.Effect.None;
                     break;
             }
-            return DoSendCommandAsync(command);
+            return SendCommand(command);
         }
 
         public bool TurnLightsOff()
@@ -517,7 +514,7 @@ namespace AuraHueService
                 LightCommand command = new LightCommand();
                 // Converts RGB for the given model ID with the library's colour converter.
                 command.SetColor(new RGBColor(r, g, b), "LCT001");
-                return DoSendCommandAsync(command);
+                return SendCommand(command);
             }
             return false;
         }
@@ -530,12 +527,12 @@ namespace AuraHueService
                 command.Hue = hue;
                 command.Saturation = saturation;
                 command.Brightness = brightness;
-                return DoSendCommandAsync(command);
+                return SendCommand(command);
             }
             return false;
         }
 
-        private bool DoSendCommandAsync(LightCommand command)
+        private bool SendCommand(LightCommand command)
         {
             try
             {
@@ -554,7 +551,7 @@ namespace AuraHueService
             {
                 LightCommand command = new LightCommand();
                 command.Brightness = brightness;
-                return DoSendCommandAsync(command);
+                return SendCommand(command);
             }
             return false;
         }
