@@ -14,7 +14,7 @@ using Xunit;
 namespace AuraHueTests
 {
     /// <summary>
-    /// The jobs through AuraHue, against bridge stand-ins hosted in this process on free ports,
+    /// The public calls of AuraHue, against bridge stand-ins hosted in this process on free ports,
     /// with the registry in a new folder.
     /// </summary>
     public class AuraHueTests
